@@ -21,7 +21,7 @@ public partial class App : Application
         // rejected for its arguments.
         var args = UpdaterArguments.Parse(e.Args);
         AppLog.Info(
-            "解析参数：offer={OfferPath} install={InstallDir} pid={Pid} previous={PreviousVersion} autoStart={AutoStart} checkUpdates={CheckUpdates}",
+            "解析参数：offer={OfferPath} install={InstallDir} pid={Pid} previous={PreviousVersion} autoStart={AutoStart} checkUpdates={CheckUpdates} devMode={DevMode}",
             args.OfferPath,
             args.InstallDirectory,
             args.AppProcessId,

@@ -145,10 +145,4 @@ public sealed class UpdateServiceTests : IDisposable
         Assert.Null(UpdateOfferPersistence.Load(path));
         Assert.Null(UpdateOfferPersistence.Load(null));
     }
-
-    /// <summary>Progress&lt;T&gt; posts to the thread pool; this reports in order, on the caller's thread.</summary>
-    private sealed class SyncProgress(Action<UpdateProgressReport> report) : IProgress<UpdateProgressReport>
-    {
-        public void Report(UpdateProgressReport value) => report(value);
-    }
 }
