@@ -6,9 +6,10 @@ namespace KeyCaps.Tests.Updates;
 
 public sealed class UpdateInstallerTests : IDisposable
 {
-    // The "app": a script that records its arguments in its working directory.
+    // The "app": a script that records its arguments in its working directory, renaming the file
+    // into place so that the test never reads it half written.
     private const string AppName = "KeyCaps";
-    private const string AppScript = "#!/bin/sh\nprintf '%s\\n' \"$@\" > restarted.txt\n";
+    private const string AppScript = "#!/bin/sh\nprintf '%s\\n' \"$@\" > restarted.tmp && mv restarted.tmp restarted.txt\n";
 
     private readonly string _root = Directory.CreateTempSubdirectory("keycaps-apply-").FullName;
 
