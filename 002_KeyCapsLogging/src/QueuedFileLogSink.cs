@@ -205,7 +205,13 @@ internal sealed class QueuedFileLogSink : Serilog.Core.ILogEventSink, IDisposabl
             finally
             {
                 // The queue is disposed only by the writer thread, after it has stopped taking.
-                // Emit cannot reach it afterwards because _disposed is already set.
+                // _disposed is set first under the enqueue lock, so neither Emit nor Dispose
+                // reaches the queue afterwards, even when the writer stopped on its own.
+                lock (_enqueueSync)
+                {
+                    _disposed = true;
+                }
+
                 _queue.Dispose();
             }
         }
@@ -215,9 +221,19 @@ internal sealed class QueuedFileLogSink : Serilog.Core.ILogEventSink, IDisposabl
     {
         var timestamp = entry.LogEvent.Timestamp.LocalDateTime;
         var line = FormatEntry(entry);
-        EnsureWriter(timestamp, line);
-        _writer?.WriteLine(line);
-        _currentFileByteCount += GetLogLineByteCount(line);
+        // A failed open or write loses this event only; the loop goes on, so later events are
+        // written once the file can be opened again.
+        try
+        {
+            EnsureWriter(timestamp, line);
+            _writer?.WriteLine(line);
+            _currentFileByteCount += GetLogLineByteCount(line);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            TryWriteConsoleError("KeyCaps log write failed: " + ex.Message);
+        }
+
         if (_writeToConsole)
         {
             Console.WriteLine(line);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using KeyCaps.Core.Updates;
 using KeyCaps.Logging;
 using Serilog;
@@ -128,7 +129,8 @@ internal static class UpdaterSelfRelocator
 
     /// <summary>
     /// Empty values become "" so the argument is not dropped. Only values containing a space or a
-    /// quote are wrapped, and inner quotes are escaped as \".
+    /// quote are wrapped; inner quotes are escaped as \", and backslashes that come before a quote
+    /// or the closing quote are doubled so they stay literal.
     /// </summary>
     private static string Quote(string value)
     {
@@ -142,6 +144,7 @@ internal static class UpdaterSelfRelocator
             return value;
         }
 
-        return "\"" + value.Replace("\"", "\\\"", StringComparison.Ordinal) + "\"";
+        string escaped = Regex.Replace(value, @"(\\*)""", "$1$1\\\"");
+        return "\"" + Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
     }
 }

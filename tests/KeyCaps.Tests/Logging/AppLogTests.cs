@@ -128,6 +128,37 @@ public sealed class AppLogTests : IDisposable
     }
 
     [Fact]
+    public void A_failed_open_loses_one_event_and_later_events_are_still_written()
+    {
+        // A file where today's folder belongs makes the first open fail with an IOException.
+        var dayFolder = Path.GetDirectoryName(TodayFile("keycaps.log"))!;
+        File.WriteAllText(dayFolder, "not a folder");
+        var errors = new StringWriter();
+        var originalError = Console.Error;
+        Console.SetError(TextWriter.Synchronized(errors));
+        try
+        {
+            AppLog.Configure(Options());
+            AppLog.Info("第一条");
+            var deadline = DateTime.UtcNow.AddSeconds(5);
+            while (!errors.ToString().Contains("KeyCaps log write") && DateTime.UtcNow < deadline)
+            {
+                Thread.Sleep(20);
+            }
+        }
+        finally
+        {
+            Console.SetError(originalError);
+        }
+
+        File.Delete(dayFolder);
+        AppLog.Info("第二条");
+        AppLog.Shutdown();
+
+        Assert.Contains("第二条", File.ReadAllText(TodayFile("keycaps.log")));
+    }
+
+    [Fact]
     public void Retention_prunes_the_oldest_managed_files()
     {
         var oldest = Path.Combine(_logDirectory, "keycaps-20200101.log");

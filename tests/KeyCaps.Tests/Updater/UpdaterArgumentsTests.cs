@@ -1,3 +1,4 @@
+using System.Reflection;
 using KeyCaps.Updater;
 
 namespace KeyCaps.Tests.Updater;
@@ -66,6 +67,16 @@ public sealed class UpdaterArgumentsTests : IDisposable
     {
         Assert.True(Valid(checkUpdates: true).IsValid(out var error), error);
         Assert.False(Valid().IsValid(out _));
+    }
+
+    [Fact]
+    public void The_relaunch_command_line_keeps_a_trailing_backslash_inside_its_quotes()
+    {
+        var build = typeof(UpdaterSelfRelocator).GetMethod("BuildArgumentString", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        var line = (string)build.Invoke(null, [new[] { "--install-dir", @"C:\My App\", "--previous-version", @"a\""b" }])!;
+
+        Assert.Equal(@"--install-dir ""C:\My App\\"" --previous-version ""a\\\""b""", line);
     }
 
     [Fact]
